@@ -9,6 +9,8 @@ namespace ServerManager
         static void Main(string[] args)
         {
             Console.OutputEncoding = System.Text.Encoding.UTF8;
+            SocketManager.InitSocketServer();
+            SocketManager.StartSocketServer();
             // Today's database date, reparsed in d/M/yyyy form, then moved back 10 days for the
             // DateParse output.
             DateTime d = DateTime.ParseExact(BOSL.localsetting.DateStrVN(BOSL.localsetting.SQLgetDate()), "d/M/yyyy",
@@ -17,6 +19,7 @@ namespace ServerManager
             string s = d.ToString("d/M/yyyy");
             Console.WriteLine(BOSL.localsetting.DateParse(ref s) + "- hihi");
             Console.ReadKey();
+            SocketManager.StopSocketServer();
         }
     }
 }

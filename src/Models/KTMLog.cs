@@ -1,0 +1,6 @@
+namespace ServerManager.Models
+{
+    public class KTMLog
+    {
+    }
+}

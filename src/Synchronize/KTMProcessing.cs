@@ -1,0 +1,9 @@
+namespace ServerManager.Synchronize
+{
+    public class KTMProcessing
+    {
+        public KTMProcessing(long minutesRepeat)
+        {
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace ServerManager.Synchronize
+{
+    public class KTMSyncError
+    {
+    }
+}

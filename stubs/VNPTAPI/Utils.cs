@@ -1,0 +1,70 @@
+// Stand-in for the outside library VNPTAPI (VNPTAPI.Utilities.Utils): value conversions and small
+// look-ups on the connection or recordset the caller hands in.
+using System;
+
+namespace VNPTAPI.Utilities
+{
+    public static class Utils
+    {
+        public static string StrNull(object value)
+        {
+            return value == null || value is DBNull ? "" : value.ToString();
+        }
+
+        public static decimal DecimNull(object value)
+        {
+            return value == null || value is DBNull || value.ToString() == "" ? 0 : Convert.ToDecimal(value);
+        }
+
+        public static long CLngNull(object value)
+        {
+            return value == null || value is DBNull || value.ToString() == "" ? 0 : Convert.ToInt64(value);
+        }
+
+        public static int CIntNull(object value)
+        {
+            return value == null || value is DBNull || value.ToString() == "" ? 0 : Convert.ToInt32(value);
+        }
+
+        public static double CDblNull(object value)
+        {
+            return value == null || value is DBNull || value.ToString() == "" ? 0 : Convert.ToDouble(value);
+        }
+
+        /// <summary>
+        /// The I of the row of that table whose C is the code; "" when there is none.
+        /// </summary>
+        public static string getIdByC(string table, string code, ADODB.Connection conn)
+        {
+            var command = new ADODB.Command { ActiveConnection = conn, CommandText = "SELECT I FROM " + table + " WHERE C = ?" };
+            object parameters = new object[] { code };
+            ADODB.Recordset rs = command.Execute(out _, ref parameters);
+            return rs.EOF ? "" : StrNull(rs.Fields[0].Value);
+        }
+
+        public static long getCustIdFromPlxIdOrTax(string plxidOrTax, ADODB.Recordset rs, bool b1, bool b2, bool b3)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The first column of the first row as text, "" when there is none.
+        /// </summary>
+        public static string getSQLVal(ADODB.Recordset rs, string sql)
+        {
+            var read = new ADODB.Recordset { ActiveConnection = rs.ActiveConnection };
+            read.Open(sql);
+            return read.EOF ? "" : StrNull(read.Fields[0].Value);
+        }
+
+        public static string getSQLValDefault(ADODB.Recordset rs, string sql)
+        {
+            return getSQLVal(rs, sql);
+        }
+
+        public static bool CheckMST(string taxNumber)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
