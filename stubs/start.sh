@@ -43,7 +43,7 @@ run_psql -d postgres \
     -c "CREATE DATABASE agas" -c "CREATE DATABASE egas" \
     -c "ALTER DATABASE agas SET search_path = dbo" -c "ALTER DATABASE egas SET search_path = chxd, md"
 run_psql -d agas -f "$root/db/agas.sql" -f "$here/tsql.sql"
-run_psql -d egas -f "$root/db/egas.sql" -f "$here/tsql.sql"
+run_psql -d egas -f "$root/db/egas.sql" -f "$here/tsql.sql" -f "$here/standin.sql"
 run_psql -d postgres -f "$here/station.sql"
 echo "PostgreSQL stand-in ready: psql -h 127.0.0.1 -p $PGPORT_KTM -U postgres -d agas (or egas)"
 
