@@ -15,6 +15,8 @@ namespace ServerManager.Controller
         public CMDCloseWorkPeriodRequest(JObject request)
         {
             this.request = request;
+            lstVoucher = new List<JObject>();
+            lstTxnUpdateVoucher = "";
         }
     }
 }

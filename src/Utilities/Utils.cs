@@ -12,7 +12,9 @@ namespace ServerManager.Utilities
     {
         public static BigInteger BigTxnId(object txnid)
         {
-            throw new NotImplementedException();
+            if (txnid is decimal number)
+                return new BigInteger(number);
+            return BigInteger.Parse(Convert.ToString(txnid, System.Globalization.CultureInfo.InvariantCulture).Trim());
         }
 
         public static void SendLogToBRITETOR(JObject data, ref string response, bool isPoint = false)
