@@ -48,3 +48,24 @@ run_psql -d postgres -f "$here/station.sql"
 echo "PostgreSQL stand-in ready: psql -h 127.0.0.1 -p $PGPORT_KTM -U postgres -d agas (or egas)"
 
 # === Stand-in HTTP servers (stubs/Servers) start here ===
+# Builds them, stops an older instance (its pid file, else whatever listens on 18080) and starts them in
+# the background, recording into stubs/Servers/records; waits until they answer.
+SERVERS_PID=/var/tmp/ktm-servers.pid
+SERVERS_LOG=/var/tmp/ktm-servers.log
+dotnet build "$here/Servers/Servers.csproj" -nologo -v q -clp:NoSummary
+old="$(cat "$SERVERS_PID" 2>/dev/null || true)"
+if [ -n "$old" ] && grep -qs Servers.exe "/proc/$old/cmdline"; then kill "$old"; fi
+for _ in $(seq 1 20); do
+    old="$(ss -Hltnp 'sport = :18080' | grep -o 'pid=[0-9]*' | head -1 | cut -d= -f2 || true)"
+    [ -z "$old" ] && break
+    kill "$old" 2>/dev/null || true
+    sleep 0.5
+done
+setsid nohup mono "$here/Servers/bin/Debug/net48/Servers.exe" "$here/Servers/records" >"$SERVERS_LOG" 2>&1 </dev/null &
+echo $! >"$SERVERS_PID"
+for _ in $(seq 1 60); do
+    curl -s -o /dev/null http://127.0.0.1:18080/ && break
+    sleep 0.5
+done
+curl -s -o /dev/null http://127.0.0.1:18080/
+echo "Stand-in servers ready: http://127.0.0.1:18080 (log $SERVERS_LOG)"

@@ -14,7 +14,7 @@ namespace Servers
     static class Program
     {
         internal static JObject data;
-        static string recordsFolder;
+        internal static string recordsFolder;
         static readonly object recordLock = new object();
 
         static void Main(string[] args)
@@ -71,9 +71,9 @@ namespace Servers
                 case "/britetor/token":
                     return Loyalty.Token(JObject.Parse(body));
                 case "/britetor/writelog":
-                    return Loyalty.WriteLog(JObject.Parse(body), authorization, "writelog");
+                    return Loyalty.WriteLog(Loyalty.Exact(body), authorization, "writelog");
                 case "/britetor/point":
-                    return Loyalty.WriteLog(JObject.Parse(body), authorization, "point");
+                    return Loyalty.WriteLog(Loyalty.Exact(body), authorization, "point");
                 case "/britetor/getplx":
                 case "/britetor/gettax":
                     return Loyalty.Search(JObject.Parse(body), path.Substring("/britetor/".Length));
