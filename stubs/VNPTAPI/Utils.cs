@@ -62,9 +62,12 @@ namespace VNPTAPI.Utilities
             return getSQLVal(rs, sql);
         }
 
+        /// <summary>
+        /// A tax number is 10 digits, or 10 digits, "-" and 3 digits (a branch).
+        /// </summary>
         public static bool CheckMST(string taxNumber)
         {
-            throw new NotImplementedException();
+            return System.Text.RegularExpressions.Regex.IsMatch(taxNumber, "^[0-9]{10}(-[0-9]{3})?$");
         }
     }
 }
