@@ -1,4 +1,3 @@
-using System;
 using Newtonsoft.Json.Linq;
 
 namespace ServerManager.Models
@@ -34,7 +33,7 @@ namespace ServerManager.Models
 
         public JObject ToJObjectRequest()
         {
-            throw new NotImplementedException();
+            return JObject.FromObject(this);
         }
     }
 }

@@ -17,17 +17,68 @@ namespace ServerManager.Utilities
 
         public static void SendLogToBRITETOR(JObject data, ref string response, bool isPoint = false)
         {
-            throw new NotImplementedException();
+            Common.Model.KTMConfig ktm = SocketManager.ktmConfig;
+            string token = "", error = "";
+            // Token as the FEAP handler gets it: only with the token URL and the account set; a failure leaves it empty.
+            if (!String.IsNullOrEmpty(ktm.KTM_BRITETOR_URL_GET_TOKEN) && ktm.KTM_BRITETOR_ACCOUNT != null)
+            {
+                string authen = PostBRITETOR(ktm.KTM_BRITETOR_URL_GET_TOKEN, Newtonsoft.Json.JsonConvert.SerializeObject(ktm.KTM_BRITETOR_ACCOUNT), "", ref error);
+                try
+                {
+                    if (error == "") token = JObject.Parse(authen)["data"].SelectToken("accessToken").ToString();
+                }
+                catch { }
+                error = "";
+            }
+            string url = isPoint ? ktm.KTM_BRITETOR_URL_POINT : ktm.KTM_BRITETOR_URL_WRITELOG;
+            string strParas = Newtonsoft.Json.JsonConvert.SerializeObject(createChecksumBRITETOR(data));
+            SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.EventLog("SendLogToBRITETOR " + url, strParas));
+            response = PostBRITETOR(url, strParas, token, ref error);
+            if (error != "") return;
+            // Each entry's status and reason go into PayLog of its txnid; a call that failed changes no row.
+            ADODB.Connection conn = null;
+            try
+            {
+                Common.Utilities.DBUtils.OpenDBAgas(ref conn);
+                ADODB.Command cmd = new ADODB.Command { ActiveConnection = conn, CommandText = "UPDATE PayLog SET sendBRITETORStatus = ?, sendBRITETORMsg = ? WHERE TxnId = ?" };
+                foreach (JToken entry in JObject.Parse(response)["data"])
+                {
+                    string reason = entry["reason"] == null ? "" : entry["reason"].ToString();
+                    object p = new object[] { int.Parse(entry["status"].ToString()), reason.Length > 250 ? reason.Substring(0, 250) : reason, decimal.Parse(entry["txnId"].ToString()) };
+                    cmd.Execute(out _, ref p);
+                }
+            }
+            catch (Exception ex)
+            {
+                SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.ErrorLog("SendLogToBRITETOR", "Lỗi trong quá trình xử lý dữ liệu trả về! " + ex.ToString()));
+            }
+            finally
+            {
+                Common.Utilities.DBUtils.CloseDB(ref conn);
+            }
         }
 
         public static string EncryptRSASHA(string clearText, string key)
         {
-            throw new NotImplementedException();
+            using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
+                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(clearText))).Replace("-", "").ToLower();
         }
 
         public static BRITETORIdResponse getPLXIDNew(BRITETORIdRequest request, string apiType)
         {
-            throw new NotImplementedException();
+            string error = "";
+            string reply = PostBRITETOR(SocketManager.ktmConfig.KTM_BRITETOR_URL_SEARCH + "/" + apiType, Newtonsoft.Json.JsonConvert.SerializeObject(request), "", ref error);
+            if (error != "")
+                return new BRITETORIdResponse { statuscode = "01", note = error };
+            BRITETORIdResponse response = Newtonsoft.Json.JsonConvert.DeserializeObject<BRITETORIdResponse>(reply);
+            // The verify, payment and pump-complete handlers look the customer up here; the payment handler its voucher.
+            if (apiType == "getplx" && response.statuscode == "00")
+            {
+                SocketManager.CCD_PLXID_INFO[response.plxid] = new PLXIDInfo { taxnumber = response.taxnumber, plxidtype = response.plxidtype, balanceStatus = response.balanceStatus,
+                    emailAddress = response.emailAddress, phone = response.phone, customerName = response.name };
+                SocketManager.CCDPLXID[response.plxid + response.licenseid] = response;
+            }
+            return response;
         }
 
         public static Hashtable calculateAmountRequestHasDiscount(string pumpTranType, decimal payAmt, decimal quantity, decimal cmdAmt,
@@ -57,7 +108,8 @@ namespace ServerManager.Utilities
 
         public static void SendEReceipt(JObject data, ref string response)
         {
-            throw new NotImplementedException();
+            string error = "";
+            response = PostBRITETOR(SocketManager.ktmConfig.KTM_ERECEIPT_URL, Newtonsoft.Json.JsonConvert.SerializeObject(data), "", ref error);
         }
 
         public static BigInteger genTxnIdByPosId(string posId, int a, int b)
@@ -67,7 +119,26 @@ namespace ServerManager.Utilities
 
         public static JObject createChecksumBRITETOR(JObject data)
         {
-            throw new NotImplementedException();
+            var key = SocketManager.ktmConfig.KTM_BRITETOR_SCKEY_GEN;
+            key = BosBase.BUtils.AyDeCompress(ref key);
+            StringBuilder clearText = new StringBuilder();
+            foreach (JProperty property in data.Properties())
+                clearText.Append(property.Value is JValue ? property.Value.ToString() : property.Value.ToString(Newtonsoft.Json.Formatting.None)).Append('|');
+            data["checksum"] = EncryptRSASHA(clearText + key, "");
+            return data;
+        }
+
+        /// <summary>
+        /// POSTs JSON to an outside server (loyalty, e-receipt) with the loyalty time-out; logs the answer or the error.
+        /// </summary>
+        private static string PostBRITETOR(string url, string body, string token, ref string error)
+        {
+            string response = Common.Utilities.AjaxCall.webRequest(url, body, token, "POST", "application/json", SocketManager.ktmConfig.KTM_BRITETOR_TIMEOUT == 0 ? 3000 : SocketManager.ktmConfig.KTM_BRITETOR_TIMEOUT, ref error);
+            if (error == "")
+                SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.EventLog("Response " + url, response));
+            else
+                SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.ErrorLog("Response " + url, "API response error: " + error));
+            return response;
         }
 
         public static void UpdateFeapLog(string invoiceId, string taxCode, BigInteger agasTransId, string ktmResult, string ktmMessage)
