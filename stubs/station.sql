@@ -27,4 +27,24 @@ INSERT INTO chxd.WShift (I, C, FromTime, ToTime, Status) VALUES (1, 'CA1', 15778
 \connect agas
 INSERT INTO dbo.P (I, C, N) VALUES (1, '0201004', 'Xang RON 95-III');
 
+-- Fuel-sale verification (issue 4): three customers, the credit areas, their contracts at POS 1
+-- and a closed shift.
+\connect egas
+INSERT INTO chxd.Cust (I, C, N, PLXID, TaxCode) VALUES
+    (1, 'KH0001', 'Cong ty TNHH Van Tai A', 'PLX0001', '0100100079'),
+    (2, 'KH0002', 'Cong ty CP Logistics B', 'PLX0002', '0100109106'),
+    (3, 'KH0003', 'Cong ty TNHH C', 'PLX0003', '0101243150');
+
+-- AreaScope 1: the contract portal manages the credit; 0: the station does.
+INSERT INTO md.CreditArea (I, C, N, AreaScope) VALUES (1, 'KV01', 'Cua hang quan ly', 0), (2, 'KV02', 'Portal quan ly', 1);
+
+-- 101 station-managed credit, 102 portal-managed credit, 103 quantity quota of 500 for product 1.
+INSERT INTO chxd.v_Cust2POS (I, C, Cust, POS, Role, CreditLimit, QuotaQty, P) VALUES
+    (101, 'HD0101', 1, 1, 1, 50000000, NULL, NULL),
+    (102, 'HD0102', 2, 1, 2, 20000000, NULL, NULL),
+    (103, 'HD0103', 3, 1, 1, 0, 500, 1);
+
+-- Shift CA0, closed on 2019-12-31 23:59:59.
+INSERT INTO chxd.WShift (I, C, FromTime, ToTime, Status) VALUES (2, 'CA0', 1577750400, 1577836799, 0);
+
 -- END of station.sql
