@@ -62,7 +62,17 @@ namespace ServerManager.Utilities
 
         public static BigInteger genTxnIdByPosId(string posId, int a, int b)
         {
-            throw new NotImplementedException();
+            // The lock is held until the clock has passed the millisecond used, so no later call in
+            // this run can build the same id.
+            lock (typeof(Utils))
+            {
+                DateTime now = DateTime.Now;
+                while (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond == now.Ticks / TimeSpan.TicksPerMillisecond)
+                {
+                    System.Threading.Thread.Sleep(0);
+                }
+                return BigInteger.Parse(System.Text.RegularExpressions.Regex.Replace(posId ?? "", @"\D", "") + now.ToString("yyyyMMddHHmmssfff") + a + b);
+            }
         }
 
         public static JObject createChecksumBRITETOR(JObject data)

@@ -9,9 +9,27 @@ namespace VNPTAPI
 {
     public static class ServiceEINVVNPT
     {
+        /// <summary>
+        /// True when the shift is open (Status 1) and requestDate lies within its FromTime and ToTime
+        /// (ToTime null while it runs); else false with wShiftS01 = "code|from|to", or "" when there is
+        /// no such shift.
+        /// </summary>
         public static bool WShiftIsOpening(string wShiftId, ADODB.Recordset rs, long requestDate, ref string wShiftS01)
         {
-            throw new NotImplementedException();
+            long.TryParse(wShiftId, out long id);
+            var command = new ADODB.Command { ActiveConnection = (ADODB.Connection)rs.ActiveConnection, CommandText = "SELECT C, FromTime, ToTime, Status FROM CHXD.WShift WHERE I = ?" };
+            object parameters = new object[] { id };
+            ADODB.Recordset shift = command.Execute(out _, ref parameters);
+            wShiftS01 = "";
+            if (shift.EOF)
+                return false;
+            long from = Utilities.Utils.CLngNull(shift.Fields["FromTime"].Value);
+            object to = shift.Fields["ToTime"].Value;
+            if (Utilities.Utils.CIntNull(shift.Fields["Status"].Value) == 1 && from <= requestDate && (to is DBNull || requestDate <= (long)to))
+                return true;
+            wShiftS01 = Utilities.Utils.StrNull(shift.Fields["C"].Value) + "|" + Common.Utilities.ValidationUtil.getDateTimeString(from, "VI") + "|"
+                + (to is DBNull ? "" : Common.Utilities.ValidationUtil.getDateTimeString((long)to, "VI"));
+            return false;
         }
 
         public static string createAllVNPT(string trType, string salesCode, List<PrEgas> products, string plxid,

@@ -42,9 +42,16 @@ namespace VNPTAPI.Utilities
             return rs.EOF ? "" : StrNull(rs.Fields[0].Value);
         }
 
+        /// <summary>
+        /// The I of the chxd.Cust row whose PLXID (or else TaxCode) is the value; 0 when there is none.
+        /// </summary>
         public static long getCustIdFromPlxIdOrTax(string plxidOrTax, ADODB.Recordset rs, bool b1, bool b2, bool b3)
         {
-            throw new NotImplementedException();
+            var command = new ADODB.Command { ActiveConnection = (ADODB.Connection)rs.ActiveConnection,
+                CommandText = "SELECT TOP 1 I FROM CHXD.Cust WHERE PLXID = ? OR TaxCode = ? ORDER BY CASE WHEN PLXID = ? THEN 0 ELSE 1 END, I" };
+            object parameters = new object[] { plxidOrTax, plxidOrTax, plxidOrTax };
+            ADODB.Recordset cust = command.Execute(out _, ref parameters);
+            return cust.EOF ? 0 : CLngNull(cust.Fields[0].Value);
         }
 
         /// <summary>

@@ -35,5 +35,25 @@ namespace WebUtility
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// The portal's available credit on a contract of a station of the company: its credit limit
+        /// less the amounts posted to the portal (chxd.Portal_Posting). isError with a message when the
+        /// portal knows no such contract there.
+        /// </summary>
+        public static void GetCreditAvailableWithAuthen(ref ADODB.Recordset rs, ref bool isError, ref decimal available, ref string errorMessage,
+            string contractNo, string comCode, string posCode)
+        {
+            var command = new ADODB.Command { ActiveConnection = (ADODB.Connection)rs.ActiveConnection,
+                CommandText = @"SELECT k.CreditLimit - COALESCE((SELECT SUM(Amount) FROM CHXD.Portal_Posting WHERE Contract = k.I), 0)
+                    FROM CHXD.v_Cust2POS k INNER JOIN CHXD.POS s ON s.I = k.POS WHERE k.I = ? AND s.C = ? AND s.ComCode = ?" };
+            object parameters = new object[] { long.Parse(contractNo), posCode, comCode };
+            ADODB.Recordset credit = command.Execute(out _, ref parameters);
+            isError = credit.EOF;
+            if (isError)
+                errorMessage = "Portal: không tìm thấy hợp đồng " + contractNo + " tại cửa hàng " + posCode;
+            else
+                available = VNPTAPI.Utilities.Utils.DecimNull(credit.Fields[0].Value);
+        }
     }
 }
