@@ -5,6 +5,7 @@ using System.Threading;
 using BOSL;
 using Newtonsoft.Json.Linq;
 using ServerManager.Synchronize;
+using ServerManager.Utilities;
 using Xunit;
 
 namespace ServerManager.Tests
@@ -44,6 +45,11 @@ namespace ServerManager.Tests
             {
                 Station.Start();
                 long now = localsetting.SQLgetDate();
+                // The card sale's txnid already in the loyalty stand-in's point log, the points sale's in its
+                // write-log: each is recorded again ("1", not "-4") only if sent to the other one.
+                string answer = "";
+                Utils.SendLogToBRITETOR(JObject.FromObject(new { key_id = "8", datas = new[] { new { txnid = Stamp * 10 + 1, plxid = "PLX0001" } } }), ref answer, true);
+                Utils.SendLogToBRITETOR(JObject.FromObject(new { key_id = "8", data = new[] { new { txnid = Stamp * 10 + 2, plxid = "PLX0001" } } }), ref answer);
                 Pending("T8" + Stamp, "WP8", Stamp, true);
                 Pending("U8" + Stamp, "WP8", Stamp + 1, false);
                 Station.Query(string.Format(@"INSERT INTO chxd.T2011 (B, D, N, T, M, ET, i5, i6, i7, i11, i12, waterid, DispAmt, SysU)
@@ -77,13 +83,18 @@ namespace ServerManager.Tests
         {
             Assert.Equal("00", (string)run.Reply["statuscode"]);
             Assert.Equal("8", (string)run.Reply["requestid"]);
-            Assert.Equal(1, run.Seen["sendBRITETORStatus1"]);
-            Assert.Equal(1, run.Seen["sendBRITETORStatus2"]);
             Assert.Equal(1, run.Seen["i13"]);
             Assert.Equal(1000m, run.Seen["redeemed"]);
             Assert.Equal(run.Stamp, run.Seen["EgasRef4"]);
             Assert.Equal(1L, run.Seen["esc"]);
             Assert.Equal(1L, run.Seen["portal"]);
+        }
+
+        [Fact]
+        public void PointsRowsGoToThePointLogAndTheOthersToTheWriteLog()
+        {
+            Assert.Equal(1, run.Seen["sendBRITETORStatus1"]);
+            Assert.Equal(1, run.Seen["sendBRITETORStatus2"]);
         }
 
         [Fact]
