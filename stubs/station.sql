@@ -27,4 +27,9 @@ INSERT INTO chxd.WShift (I, C, FromTime, ToTime, Status) VALUES (1, 'CA1', 15778
 \connect agas
 INSERT INTO dbo.P (I, C, N) VALUES (1, '0201004', 'Xang RON 95-III');
 
+\connect egas
+-- The automatic-payment (FEAP) customer; BSX lists its two plates (spaces and hyphens are ignored when matching).
+INSERT INTO md.FEAPCUST (MST, NAME, ADDRESS, EMAIL, BSX, BUYER, PLXID) VALUES
+    ('0100100079', 'Cong ty TNHH Van Tai A', '12 Ly Thuong Kiet, Ha Noi', 'ketoan@vantaia.vn', '30A-123 45, 30A67890', 'Nguyen Van An', 'PLX0001');
+
 -- END of station.sql

@@ -6,7 +6,21 @@ namespace ServerManager.Controller
     {
         public b(T1 apiname, T2 agasTransId, T3 responsedate, T4 errorCode, T5 note, T6 invoiceId, T7 errorMsg)
         {
-            throw new NotImplementedException();
+            this.apiname = apiname;
+            this.agasTransId = agasTransId;
+            this.responsedate = responsedate;
+            this.errorCode = errorCode;
+            this.note = note;
+            this.invoiceId = invoiceId;
+            this.errorMsg = errorMsg;
         }
+
+        public T1 apiname { get; }
+        public T2 agasTransId { get; }
+        public T3 responsedate { get; }
+        public T4 errorCode { get; }
+        public T5 note { get; }
+        public T6 invoiceId { get; }
+        public T7 errorMsg { get; }
     }
 }

@@ -6,7 +6,15 @@ namespace ServerManager.Controller
     {
         public c(T1 apiname, T2 responsedate, T3 errorCode, T4 errorMsg)
         {
-            throw new NotImplementedException();
+            this.apiname = apiname;
+            this.responsedate = responsedate;
+            this.errorCode = errorCode;
+            this.errorMsg = errorMsg;
         }
+
+        public T1 apiname { get; }
+        public T2 responsedate { get; }
+        public T3 errorCode { get; }
+        public T4 errorMsg { get; }
     }
 }

@@ -72,7 +72,17 @@ namespace ServerManager.Utilities
 
         public static void UpdateFeapLog(string invoiceId, string taxCode, BigInteger agasTransId, string ktmResult, string ktmMessage)
         {
-            throw new NotImplementedException();
+            ADODB.Connection conn = null;
+            try
+            {
+                Common.Utilities.DBUtils.OpenDBAgas(ref conn);
+                object p = new object[] { invoiceId, taxCode, ktmResult, ktmMessage, (decimal)agasTransId };
+                new ADODB.Command { ActiveConnection = conn, CommandText = "UPDATE FeapLog SET EINV = ?, TaxCode = ?, KTMResult = ?, KTMMessage = ? WHERE AgasTransId = ?" }.Execute(out _, ref p);
+            }
+            finally
+            {
+                Common.Utilities.DBUtils.CloseDB(ref conn);
+            }
         }
     }
 }
