@@ -20,3 +20,18 @@ CREATE TABLE chxd.Portal_Posting (
     PLXID varchar,
     POSC varchar
 );
+
+-- Vouchers of the contract portal (ESC.UpdatePortalVoucherWithAuthen): balance, held (1) or free (0).
+CREATE TABLE chxd.Portal_Voucher (
+    VoucherId varchar PRIMARY KEY,
+    PLXID varchar,
+    Balance numeric,
+    Held int
+);
+
+-- What each txnid redeemed from a voucher; a txnid redeems once.
+CREATE TABLE chxd.Portal_VoucherRedeem (
+    TxnId numeric(38,0) PRIMARY KEY,
+    VoucherId varchar,
+    Amount numeric
+);

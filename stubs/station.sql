@@ -27,4 +27,15 @@ INSERT INTO chxd.WShift (I, C, FromTime, ToTime, Status) VALUES (1, 'CA1', 15778
 \connect agas
 INSERT INTO dbo.P (I, C, N) VALUES (1, '0201004', 'Xang RON 95-III');
 
+\connect agas
+-- Discount rule for product 1 ('0201004'): 500 per litre off, any bank, card, trantype, customer and POS group.
+INSERT INTO dbo.DiscountRule (ProductId, FromDate, ToDate, Discount) VALUES (1, 1577836800, 4102444799, 500);
+
+\connect egas
+-- Portal vouchers of the loyalty stand-in's customers (the voucher ids it answers for their plxids), held for them.
+INSERT INTO chxd.Portal_Voucher (VoucherId, PLXID, Balance, Held) VALUES
+    ('V0001', 'PLX0001', 1000000, 1),
+    ('V0002', 'PLX0002', 500000, 1),
+    ('V0003', 'PLX0003', 100000, 1);
+
 -- END of station.sql

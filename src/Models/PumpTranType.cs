@@ -1,12 +1,13 @@
-using System;
-
 namespace ServerManager.Models
 {
     public static class PumpTranType
     {
+        /// <summary>
+        /// Pay-after processes (fill first, pay after): "1" and "7".
+        /// </summary>
         public static bool IsTTS(string pumpTranType)
         {
-            throw new NotImplementedException();
+            return pumpTranType == "1" || pumpTranType == "7";
         }
     }
 }

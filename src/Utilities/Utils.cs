@@ -39,7 +39,46 @@ namespace ServerManager.Utilities
         public static Hashtable calculateAmountRequest(string pumpTranType, decimal amount, decimal quantity, decimal retAmt, decimal price,
             decimal returnQty, long productId, long transDate, string bankCode, string cardType, string tranType, string plxid, string posGrp)
         {
-            throw new NotImplementedException();
+            // The largest discount per unit of the rules matching at transDate; a null rule column matches any.
+            decimal discount = 0;
+            ADODB.Connection conn = null;
+            try
+            {
+                Common.Utilities.DBUtils.OpenDBAgas(ref conn);
+                var command = new ADODB.Command
+                {
+                    ActiveConnection = conn,
+                    CommandText = @"SELECT MAX(Discount) FROM DiscountRule WHERE ProductId = ? AND FromDate <= ? AND ToDate >= ?
+                        AND (BankCode IS NULL OR BankCode = ?) AND (CardType IS NULL OR CardType = ?) AND (TranType IS NULL OR TranType = ?)
+                        AND (PLXID IS NULL OR PLXID = ?) AND (PosGrp IS NULL OR PosGrp = ?)"
+                };
+                object p = new object[] { productId, transDate, transDate, bankCode, cardType, tranType, plxid, posGrp };
+                ADODB.Recordset rs = command.Execute(out _, ref p);
+                if (!rs.EOF && !(rs.Fields[0].Value is DBNull))
+                    discount = Convert.ToDecimal(rs.Fields[0].Value);
+            }
+            finally
+            {
+                Common.Utilities.DBUtils.CloseDB(ref conn);
+            }
+
+            decimal priceKTM = price - discount;
+            decimal qtyKTM = Math.Round(amount / priceKTM, 4, MidpointRounding.AwayFromZero);
+            decimal amtKTM = amount;
+            if (qtyKTM > returnQty)
+            {
+                qtyKTM = returnQty;
+                amtKTM = Math.Round(returnQty * priceKTM, 0, MidpointRounding.AwayFromZero);
+            }
+            decimal qtyTM = returnQty - qtyKTM;
+            Hashtable result = new Hashtable();
+            result["priceTM"] = price;
+            result["priceKTM"] = priceKTM;
+            result["qtyKTM"] = qtyKTM;
+            result["amtKTM"] = amtKTM;
+            result["qtyTM"] = qtyTM;
+            result["amtTM"] = Math.Round(qtyTM * price, 0, MidpointRounding.AwayFromZero);
+            return result;
         }
 
         public static string CallEgasCreateTransaction(bool isInvoice, string wsId, long tranDate, BigInteger txnid, string trType, int qtyType,

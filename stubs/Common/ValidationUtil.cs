@@ -7,11 +7,11 @@ namespace Common.Utilities
     public static class ValidationUtil
     {
         /// <summary>
-        /// null, or the text as a quoted SQL literal with its quotes doubled.
+        /// null for null or "", else the text as a quoted SQL literal with its quotes doubled.
         /// </summary>
         public static string valOrNull(this string value)
         {
-            return value == null ? "null" : "'" + value.Replace("'", "''") + "'";
+            return string.IsNullOrEmpty(value) ? "null" : "'" + value.Replace("'", "''") + "'";
         }
 
         public static string valOrNull(decimal? value)

@@ -19,7 +19,51 @@ namespace WebUtility
             int mode, string voucherId, decimal amount, BigInteger txnid, ref string xmlLog,
             string comCode, string posCode, string posId, string plxid, string licenseId, bool flag = false)
         {
-            throw new NotImplementedException();
+            // Mode 3 redeems the amount from the customer's voucher for the txnid (once per txnid), mode 1
+            // frees the voucher without redeeming; voucherAmt and balance answer the amount and the balance.
+            ADODB.Connection conn = (ADODB.Connection)rs.ActiveConnection;
+            object p = new object[] { voucherId };
+            ADODB.Recordset voucher = new ADODB.Command { ActiveConnection = conn, CommandText = "SELECT PLXID, Balance FROM Portal_Voucher WHERE VoucherId = ?" }.Execute(out _, ref p);
+            string log;
+            isError = true;
+            if (voucher.EOF)
+                log = "Voucher " + voucherId + " không tồn tại!";
+            else if (voucher.Fields["PLXID"].Value.ToString() != plxid)
+                log = "Voucher " + voucherId + " không thuộc PLXID " + plxid + "!";
+            else
+            {
+                decimal left = Convert.ToDecimal(voucher.Fields["Balance"].Value);
+                p = new object[] { (decimal)txnid };
+                ADODB.Recordset redeemed = new ADODB.Command { ActiveConnection = conn, CommandText = "SELECT Amount FROM Portal_VoucherRedeem WHERE TxnId = ?" }.Execute(out _, ref p);
+                isError = mode == 3 && redeemed.EOF && left < amount;
+                if (mode != 3)
+                {
+                    amount = 0;
+                    log = "Giải phóng voucher " + voucherId + "!";
+                }
+                else if (!redeemed.EOF)
+                {
+                    amount = Convert.ToDecimal(redeemed.Fields["Amount"].Value);
+                    log = "Txnid " + txnid + " đã trừ voucher " + voucherId + ": " + amount;
+                }
+                else if (isError)
+                    log = "Voucher " + voucherId + " không đủ số dư: " + left + " < " + amount;
+                else
+                {
+                    left -= amount;
+                    p = new object[] { (decimal)txnid, voucherId, amount };
+                    new ADODB.Command { ActiveConnection = conn, CommandText = "INSERT INTO Portal_VoucherRedeem (TxnId, VoucherId, Amount) VALUES (?, ?, ?)" }.Execute(out _, ref p);
+                    log = "Trừ voucher " + voucherId + " (txnid " + txnid + "): " + amount;
+                }
+                if (!isError)
+                {
+                    p = new object[] { left, voucherId };
+                    new ADODB.Command { ActiveConnection = conn, CommandText = "UPDATE Portal_Voucher SET Balance = ?, Held = 0 WHERE VoucherId = ?" }.Execute(out _, ref p);
+                    voucherAmt = amount.ToString();
+                }
+                balance = left.ToString();
+            }
+            xmlLog = "<textarea>" + log + "</textarea>";
         }
 
         public static void PutESC(ref ADODB.Recordset rs, string posId, string comCode, ref bool isError, ref string otherInfo, ref string errorLog,
