@@ -156,9 +156,7 @@ namespace ServerManager.Tests
             Assert.Equal("01", (string)again["statuscode"]);
             Assert.Contains("đã được maplog", (string)again["note"]);
 
-            long other = NewId();
-            Fill(other, "N");
-            request = Result(other, "1", "2", 230000, 0);
+            request = Result(NewId(), "1", "2", 230000, 0);
             request["requestid"] = "abc";
             Assert.Equal("01", (string)Station.Send(request)["statuscode"]);
         }
