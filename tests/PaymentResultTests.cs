@@ -48,9 +48,13 @@ namespace ServerManager.Tests
             long txn = NewId();
             Fill(txn, "Y");
             JObject request = Result(txn, "1", "2", 112500, 115000);
-            request["plxid"] = "PLX0001";
+            request["plxid"] = "PLX0002";
             JObject reply = Station.Send(request);
             Assert.Equal("00", (string)reply["statuscode"]);
+            // The write-log reaches the loyalty stand-in, whose answer "1" (recorded) lands on the rows.
+            for (int i = 0; i < 50 && !1.Equals(Station.Query($"SELECT min(sendBRITETORStatus) FROM PayLog WHERE TxnId = {txn}")); i++)
+                Thread.Sleep(100);
+            Assert.Equal(1, Station.Query($"SELECT min(sendBRITETORStatus) FROM PayLog WHERE TxnId = {txn}"));
             // 112500 at 22500 is 5 litres; the other 5 litres are cash at 23000.
             Assert.Equal(22500m, Num($"SELECT PayPrice FROM PayLog WHERE TxnId = {txn} AND T = 2"));
             Assert.Equal(5m, Num($"SELECT PayQty FROM PayLog WHERE TxnId = {txn} AND T = 2"));
