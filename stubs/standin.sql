@@ -20,3 +20,13 @@ CREATE TABLE chxd.Portal_Posting (
     PLXID varchar,
     POSC varchar
 );
+
+-- Numbering of the back office (VNPTAPI): C = the sales table (T2011) numbers the documents (B);
+-- C = a station's code numbers its e-invoices, with their pattern and serial.
+CREATE TABLE chxd.VNPT_Numbering (
+    C varchar PRIMARY KEY,
+    Pattern varchar,
+    Serial varchar,
+    LastNo bigint
+);
+INSERT INTO chxd.VNPT_Numbering (C, LastNo) VALUES ('T2011', 0);

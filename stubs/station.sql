@@ -27,4 +27,8 @@ INSERT INTO chxd.WShift (I, C, FromTime, ToTime, Status) VALUES (1, 'CA1', 15778
 \connect agas
 INSERT INTO dbo.P (I, C, N) VALUES (1, '0201004', 'Xang RON 95-III');
 
+\connect egas
+-- E-invoices of CH01: the pattern and serial of its numbering at the back office (VNPTAPI stand-in).
+INSERT INTO chxd.VNPT_Numbering (C, Pattern, Serial, LastNo) VALUES ('CH01', '1/001', 'C25TCH', 0);
+
 -- END of station.sql

@@ -12,7 +12,14 @@ namespace WebUtility
         {
             public PProduct(string productCode, string productName, object quantity, object price, object amount, long quotaId, long custQuotaId)
             {
+                ProductCode = productCode;
+                Quantity = quantity;
+                Amount = amount;
             }
+
+            public string ProductCode { get; }
+            public object Quantity { get; }
+            public object Amount { get; }
         }
 
         public static void UpdatePortalVoucherWithAuthen(ref ADODB.Recordset rs, ref bool isError, ref string voucherAmt, ref string balance,
@@ -22,18 +29,52 @@ namespace WebUtility
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// Records the document B (voucherNo) as sent to the contract system, once; a B that chxd.T2011 lacks is refused.
+        /// </summary>
         public static void PutESC(ref ADODB.Recordset rs, string posId, string comCode, ref bool isError, ref string otherInfo, ref string errorLog,
             bool priceList, string trTypeOrSerial, long voucherNo, bool flag)
         {
-            throw new NotImplementedException();
+            var conn = (ADODB.Connection)rs.ActiveConnection;
+            isError = VNPTAPI.ServiceEINVVNPT.Exec(conn, "SELECT B FROM chxd.T2011 WHERE B = ?", voucherNo).EOF;
+            if (isError)
+            {
+                errorLog = "Không tìm thấy chứng từ " + voucherNo;
+                return;
+            }
+            VNPTAPI.ServiceEINVVNPT.Exec(conn, "INSERT INTO chxd.ESC_Sent (B, POSId, ComCode, TrType) SELECT ?, ?, ?, ? WHERE NOT EXISTS (SELECT 1 FROM chxd.ESC_Sent WHERE B = ?)",
+                voucherNo, posId, comCode, trTypeOrSerial, voucherNo);
         }
 
+        /// <summary>
+        /// One chxd.Portal_Posting per document (contract, B, txnid, the products' amount, plxid, station), its I as
+        /// tranIdQlpp; a document posted again keeps its first posting. An unknown contract is refused.
+        /// </summary>
         public static void PutPortalWithAuthen(ref ADODB.Recordset rs, ref bool isError, ref string tranIdQlpp, ref string errorMessage,
             string contractNo, string voucherSerial, long voucherNo, BigInteger txnid, bool flag1, ref long tranDate,
             ref List<PProduct> products, ref string log, string plxid, string comCode, string posCode, string posName,
             string sysUserOrErrorCode, string licenseId, string extra, bool flag2)
         {
-            throw new NotImplementedException();
+            var conn = (ADODB.Connection)rs.ActiveConnection;
+            isError = !long.TryParse(contractNo, out long contract) || VNPTAPI.ServiceEINVVNPT.Exec(conn, "SELECT I FROM chxd.v_Cust2POS WHERE I = ?", contract).EOF;
+            if (isError)
+            {
+                errorMessage = "Hợp đồng không tồn tại: " + contractNo;
+                log = "<textarea>" + errorMessage + "</textarea>";
+                return;
+            }
+            decimal amount = 0;
+            string lines = "";
+            foreach (PProduct product in products)
+            {
+                amount += Convert.ToDecimal(product.Amount);
+                lines += " " + product.ProductCode + " x " + product.Quantity + " = " + product.Amount + ";";
+            }
+            VNPTAPI.ServiceEINVVNPT.Exec(conn, "INSERT INTO chxd.Portal_Posting (Contract, B, TxnId, Amount, PLXID, POSC) SELECT ?, ?, ?, ?, ?, ? WHERE NOT EXISTS (SELECT 1 FROM chxd.Portal_Posting WHERE B = ?)",
+                contract, voucherNo, (decimal)txnid, amount, plxid, posCode, voucherNo);
+            tranIdQlpp = VNPTAPI.ServiceEINVVNPT.Exec(conn, "SELECT I FROM chxd.Portal_Posting WHERE B = ?", voucherNo).Fields[0].Value.ToString();
+            log = "<textarea>Hợp đồng " + contract + ", chứng từ " + voucherSerial + " (B = " + voucherNo + "), txnid " + txnid + ", " + posCode
+                + ":" + lines + " tổng " + amount + ", mã giao dịch " + tranIdQlpp + "</textarea>";
         }
     }
 }
