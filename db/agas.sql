@@ -61,6 +61,8 @@ CREATE TABLE dbo.PayLog (
     SysD bigint
 );
 
+-- PumpLog and UnitLog are written by the pump controller (a device), never by the program: tests and runs
+-- write their rows as the pump would (PumpLog.I and UnitLog.TxnId = the sale's txnid, UnitLog.Flag 1).
 CREATE TABLE dbo.PumpLog (
     I numeric(38,0) PRIMARY KEY,
     ProductI varchar,
