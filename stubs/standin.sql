@@ -21,6 +21,16 @@ CREATE TABLE chxd.Portal_Posting (
     POSC varchar
 );
 
+-- Numbering of the back office (VNPTAPI): C = the sales table (T2011) numbers the documents (B);
+-- C = a station's code numbers its e-invoices, with their pattern and serial.
+CREATE TABLE chxd.VNPT_Numbering (
+    C varchar PRIMARY KEY,
+    Pattern varchar,
+    Serial varchar,
+    LastNo bigint
+);
+INSERT INTO chxd.VNPT_Numbering (C, LastNo) VALUES ('T2011', 0);
+
 -- Vouchers of the contract portal (ESC.UpdatePortalVoucherWithAuthen): balance, held (1) or free (0).
 CREATE TABLE chxd.Portal_Voucher (
     VoucherId varchar PRIMARY KEY,

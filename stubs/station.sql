@@ -47,6 +47,10 @@ INSERT INTO chxd.v_Cust2POS (I, C, Cust, POS, Role, CreditLimit, QuotaQty, P) VA
 -- Shift CA0, closed on 2019-12-31 23:59:59.
 INSERT INTO chxd.WShift (I, C, FromTime, ToTime, Status) VALUES (2, 'CA0', 1577750400, 1577836799, 0);
 
+\connect egas
+-- E-invoices of CH01: the pattern and serial of its numbering at the back office (VNPTAPI stand-in).
+INSERT INTO chxd.VNPT_Numbering (C, Pattern, Serial, LastNo) VALUES ('CH01', '1/001', 'C25TCH', 0);
+
 -- Payment result (issue 6): the discount rule and the portal's vouchers.
 \connect agas
 -- Discount rule for product 1 ('0201004'): 500 per litre off, any bank, card, trantype, customer and POS group.
