@@ -28,7 +28,7 @@ namespace ServerManager.Tests
         /// <summary>A fill as the pump controller logs it: 10 litres for 230000, discounted or not.</summary>
         static void Fill(long txn, string discounted)
         {
-            Station.Query($"INSERT INTO PumpLog (I, ProductI, PumpTDHID, POS, WShift, WSId, SalePrice, retAmt, retQty, strDiscountStatus) VALUES ({txn}, '0201004', 1, 'CH01', 'CA1', '1', 23000, 230000, 10, '{discounted}')");
+            Station.Query($"INSERT INTO PumpLog (I, ProductI, PumpTDHID, POS, WShift, WSId, SalePrice, retAmt, retQty, strDiscountStatus) VALUES ({txn}, '0201004', 1, 'CH01', '1', '1', 23000, 230000, 10, '{discounted}')");
         }
 
         static JObject Result(long txn, string pumptrantype, string trantype, decimal amount, decimal remaining)
@@ -37,7 +37,7 @@ namespace ServerManager.Tests
             {
                 apiname = "egas_paymentresult", requestid = txn.ToString(), txnid = txn, pumptrantype, trantype, statuscode = "00",
                 amount, remainingamount = remaining, price = 23000, paytype = 2, refnumber = "R" + txn, approvalcode = "A" + txn,
-                transdate = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"), posid = "1", storecode = "CH01", workperiodid = "CA1",
+                transdate = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"), posid = "1", storecode = "CH01", workperiodid = "1", posworkperiod = "CA1-1",
                 cardno = "970400******1234", licenseid = "51A" + txn % 100000
             });
         }
@@ -94,7 +94,7 @@ namespace ServerManager.Tests
         public void PayFirstReturnUpdatesTheRowWritesTheReturnAndItsD3Document()
         {
             long txn = NewId();
-            Station.Query($"INSERT INTO PayLog (TxnId, PayRefNo, ProductId, PumpId, PayPrice, PayAmt, PumpTranType, WSId) VALUES ({txn}, 'R{txn}', '0201004', 1, 23000, 230000, 2, 'CA1')");
+            Station.Query($"INSERT INTO PayLog (TxnId, PayRefNo, ProductId, PumpId, PayPrice, PayAmt, PumpTranType, WSId) VALUES ({txn}, 'R{txn}', '0201004', 1, 23000, 230000, 2, '1')");
             JObject request = Result(txn, "2", "2", 230000, 0);
             request["statuscode"] = "02";
             request["returnamount"] = 46000;
