@@ -18,8 +18,8 @@ namespace ServerManager.Tests
         static long Fill(string plate, string custCode)
         {
             long id = ++seq;
-            Station.Query(string.Format("INSERT INTO UnitLog (I, TxnId, Flag, ProductCode, PumpId, PumpIdEgas2, WsCode, SalePrice, Amount, Volume, StartTime, AyDate) " +
-                "VALUES ({0}, {0}, 1, '0201004', 1, 1, 'CA1', 23000, 230000, 10, {1}, {1})", id, (long)(DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds));
+            Station.Query(string.Format("INSERT INTO UnitLog (I, TxnId, Flag, ProductCode, PumpId, PumpIdEgas2, WsCode, WSId, SalePrice, Amount, Volume, StartTime, AyDate) " +
+                "VALUES ({0}, {0}, 1, '0201004', 1, 1, '1', '1', 23000, 230000, 10, {1}, {1})", id, (long)(DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds));
             Station.Query(string.Format("INSERT INTO FeapLog (AgasTransId, AutopayTransId, Etag, PlateNumber, BritetorId, PartnerCode, BankCode, PayType, PayHash, Price, Amount, AyDate, sendBRITETORStatus) " +
                 "VALUES ({0}, 'AP{0}', 'ET{0}', '{1}', {2}, 'VETC', 'VCB', 1, 'TAG{0}', 23000, 230000, {3}, 0)", id, plate, custCode == null ? "null" : "'" + custCode + "'",
                 (long)(DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds));
@@ -41,8 +41,8 @@ namespace ServerManager.Tests
             string invoiceId = (string)reply["invoiceId"];
             Assert.False(string.IsNullOrEmpty(invoiceId));
             Assert.Equal(invoiceId, Station.Query("SELECT EINV FROM FeapLog WHERE AgasTransId = " + id));
-            // The back office's document and its link to the fill.
-            Assert.NotNull(Station.Query("SELECT T.B FROM chxd.T2011 T JOIN chxd.SaleLog S ON S.EgasRefID = T.B WHERE S.txnid = " + id, true));
+            // The back office's "416" document of the fill, its e-invoice issued (ET = 1).
+            Assert.Equal("416", Station.Query("SELECT T.T FROM chxd.T2011 T JOIN chxd.SaleLog S ON S.EgasRefID = T.B WHERE T.ET = 1 AND S.txnid = " + id, true));
             // The loyalty stand-in recorded the write-log.
             Assert.Equal("1", Station.Query("SELECT KTMResult FROM FeapLog WHERE AgasTransId = " + id));
 
