@@ -20,3 +20,28 @@ CREATE TABLE chxd.Portal_Posting (
     PLXID varchar,
     POSC varchar
 );
+
+-- Numbering of the back office (VNPTAPI): C = the sales table (T2011) numbers the documents (B);
+-- C = a station's code numbers its e-invoices, with their pattern and serial.
+CREATE TABLE chxd.VNPT_Numbering (
+    C varchar PRIMARY KEY,
+    Pattern varchar,
+    Serial varchar,
+    LastNo bigint
+);
+INSERT INTO chxd.VNPT_Numbering (C, LastNo) VALUES ('T2011', 0);
+
+-- Vouchers of the contract portal (ESC.UpdatePortalVoucherWithAuthen): balance, held (1) or free (0).
+CREATE TABLE chxd.Portal_Voucher (
+    VoucherId varchar PRIMARY KEY,
+    PLXID varchar,
+    Balance numeric,
+    Held int
+);
+
+-- What each txnid redeemed from a voucher; a txnid redeems once.
+CREATE TABLE chxd.Portal_VoucherRedeem (
+    TxnId numeric(38,0) PRIMARY KEY,
+    VoucherId varchar,
+    Amount numeric
+);

@@ -47,4 +47,26 @@ INSERT INTO chxd.v_Cust2POS (I, C, Cust, POS, Role, CreditLimit, QuotaQty, P) VA
 -- Shift CA0, closed on 2019-12-31 23:59:59.
 INSERT INTO chxd.WShift (I, C, FromTime, ToTime, Status) VALUES (2, 'CA0', 1577750400, 1577836799, 0);
 
+\connect egas
+-- E-invoices of CH01: the pattern and serial of its numbering at the back office (VNPTAPI stand-in).
+INSERT INTO chxd.VNPT_Numbering (C, Pattern, Serial, LastNo) VALUES ('CH01', '1/001', 'C25TCH', 0);
+
+-- Payment result (issue 6): the discount rule and the portal's vouchers.
+\connect agas
+-- Discount rule for product 1 ('0201004'): 500 per litre off, any bank, card, trantype, customer and POS group.
+INSERT INTO dbo.DiscountRule (ProductId, FromDate, ToDate, Discount) VALUES (1, 1577836800, 4102444799, 500);
+
+\connect egas
+-- Portal vouchers of the loyalty stand-in's customers (the voucher ids it answers for their plxids), held for them.
+INSERT INTO chxd.Portal_Voucher (VoucherId, PLXID, Balance, Held) VALUES
+    ('V0001', 'PLX0001', 1000000, 1),
+    ('V0002', 'PLX0002', 500000, 1),
+    ('V0003', 'PLX0003', 100000, 1);
+
+-- Invoice for an automatic-payment fill (issue 7).
+\connect egas
+-- The automatic-payment (FEAP) customer; BSX lists its two plates (spaces and hyphens are ignored when matching).
+INSERT INTO md.FEAPCUST (MST, NAME, ADDRESS, EMAIL, BSX, BUYER, PLXID) VALUES
+    ('0100100079', 'Cong ty TNHH Van Tai A', '12 Ly Thuong Kiet, Ha Noi', 'ketoan@vantaia.vn', '30A-123 45, 30A67890', 'Nguyen Van An', 'PLX0001');
+
 -- END of station.sql

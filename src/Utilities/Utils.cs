@@ -86,26 +86,104 @@ namespace ServerManager.Utilities
         public static Hashtable calculateAmountRequestHasDiscount(string pumpTranType, decimal payAmt, decimal quantity, decimal cmdAmt,
             decimal retAmt, decimal retQty, decimal salePrice, decimal payPrice, long productId)
         {
-            throw new NotImplementedException();
+            // Trả trước (quy trình "2"): hoàn lại phần đã trả vượt tiền bơm thực tế
+            decimal actualAmount = payPrice == 0 ? retAmt : Math.Round(retQty * payPrice, MidpointRounding.AwayFromZero);
+            Hashtable result = new Hashtable();
+            result["amtKTM"] = payAmt;
+            result["actualamount"] = actualAmount;
+            result["refund"] = Math.Max(payAmt - actualAmount, 0);
+            return result;
         }
 
         public static Hashtable calculateAmountRequest(string pumpTranType, decimal amount, decimal quantity, decimal retAmt, decimal price,
             decimal returnQty, long productId, long transDate, string bankCode, string cardType, string tranType, string plxid, string posGrp)
         {
-            throw new NotImplementedException();
+            // The largest discount per unit of the rules matching at transDate; a null rule column matches any.
+            decimal discount = 0;
+            ADODB.Connection conn = null;
+            try
+            {
+                Common.Utilities.DBUtils.OpenDBAgas(ref conn);
+                var command = new ADODB.Command
+                {
+                    ActiveConnection = conn,
+                    CommandText = @"SELECT MAX(Discount) FROM DiscountRule WHERE ProductId = ? AND FromDate <= ? AND ToDate >= ?
+                        AND (BankCode IS NULL OR BankCode = ?) AND (CardType IS NULL OR CardType = ?) AND (TranType IS NULL OR TranType = ?)
+                        AND (PLXID IS NULL OR PLXID = ?) AND (PosGrp IS NULL OR PosGrp = ?)"
+                };
+                object p = new object[] { productId, transDate, transDate, bankCode, cardType, tranType, plxid, posGrp };
+                ADODB.Recordset rs = command.Execute(out _, ref p);
+                if (!rs.EOF && !(rs.Fields[0].Value is DBNull))
+                    discount = Convert.ToDecimal(rs.Fields[0].Value);
+            }
+            finally
+            {
+                Common.Utilities.DBUtils.CloseDB(ref conn);
+            }
+
+            decimal priceKTM = price - discount;
+            decimal qtyKTM = Math.Round(amount / priceKTM, 4, MidpointRounding.AwayFromZero);
+            decimal amtKTM = amount;
+            if (qtyKTM > returnQty)
+            {
+                qtyKTM = returnQty;
+                amtKTM = Math.Round(returnQty * priceKTM, 0, MidpointRounding.AwayFromZero);
+            }
+            decimal qtyTM = returnQty - qtyKTM;
+            Hashtable result = new Hashtable();
+            result["priceTM"] = price;
+            result["priceKTM"] = priceKTM;
+            result["qtyKTM"] = qtyKTM;
+            result["amtKTM"] = amtKTM;
+            result["qtyTM"] = qtyTM;
+            result["amtTM"] = Math.Round(qtyTM * price, 0, MidpointRounding.AwayFromZero);
+            return result;
         }
 
         public static string CallEgasCreateTransaction(bool isInvoice, string wsId, long tranDate, BigInteger txnid, string trType, int qtyType,
             List<VNPTAPI.Model.PrEgas> products, string plxid, string taxCode, string name, string address, string email, string tranType,
             ref StringBuilder log)
         {
-            throw new NotImplementedException();
+            string request = JObject.FromObject(new
+            {
+                isInvoice, wsId, tranDate, txnid, trType, qtyType, products, plxid, taxCode, name, address, email, tranType,
+                stationCode = SocketManager.StationCode
+            }).ToString(Newtonsoft.Json.Formatting.None);
+            string error = "";
+            string response = Common.Utilities.AjaxCall.webRequest(SocketManager.ktmConfig.KTM_EGAS_URL, request, null, "POST", "application/json", 30000, ref error);
+            log.AppendLine("EGAS request: " + request).AppendLine("EGAS response: " + response + error);
+            return string.IsNullOrEmpty(error) ? response : "ERRC|" + error;
         }
 
         public static void UpdateVocherToPayLog(string britetorId, string voucherNo, BigInteger txnid, List<VNPTAPI.Model.PrEgas> products = null,
             long tranDate = 0, bool flag1 = false, bool flag2 = false, string sendBritetorStatus = null)
         {
-            throw new NotImplementedException();
+            // Chỉ các dòng PayLog của phiếu khi có danh sách dòng
+            string sql = "UPDATE PayLog SET EgasRef = ?";
+            List<object> values = new List<object> { long.Parse(voucherNo) };
+            if (sendBritetorStatus != null)
+            {
+                sql += ", sendBRITETORStatus = ?";
+                values.Add(int.Parse(sendBritetorStatus));
+            }
+            sql += " WHERE TxnId = ?";
+            values.Add((decimal)txnid);
+            if (products != null && products.Count > 0)
+            {
+                sql += " AND I IN (" + string.Join(", ", products.ConvertAll(p => "?")) + ")";
+                values.AddRange(products.ConvertAll(p => (object)p.PayLogId));
+            }
+            ADODB.Connection conn = null;
+            Common.Utilities.DBUtils.OpenDBAgas(ref conn);
+            try
+            {
+                object parameters = values.ToArray();
+                new ADODB.Command { ActiveConnection = conn, CommandText = sql }.Execute(out _, ref parameters);
+            }
+            finally
+            {
+                Common.Utilities.DBUtils.CloseDB(ref conn);
+            }
         }
 
         public static void SendEReceipt(JObject data, ref string response)
@@ -155,7 +233,17 @@ namespace ServerManager.Utilities
 
         public static void UpdateFeapLog(string invoiceId, string taxCode, BigInteger agasTransId, string ktmResult, string ktmMessage)
         {
-            throw new NotImplementedException();
+            ADODB.Connection conn = null;
+            try
+            {
+                Common.Utilities.DBUtils.OpenDBAgas(ref conn);
+                object p = new object[] { invoiceId, taxCode, ktmResult, ktmMessage, (decimal)agasTransId };
+                new ADODB.Command { ActiveConnection = conn, CommandText = "UPDATE FeapLog SET EINV = ?, TaxCode = ?, KTMResult = ?, KTMMessage = ? WHERE AgasTransId = ?" }.Execute(out _, ref p);
+            }
+            finally
+            {
+                Common.Utilities.DBUtils.CloseDB(ref conn);
+            }
         }
     }
 }
