@@ -17,11 +17,11 @@ namespace ServerManager.Tests
         /// (card, points), a voucher payment not yet marked, credit sales "411" of the portal-managed contract
         /// 102, with and without a back-office document.
         /// </summary>
-        static void Pending(string terminal, string workperiod, long stamp, bool credit)
+        static void Pending(string terminal, string workperiod, long stamp, bool all)
         {
             string rows = "INSERT INTO PayLog (TxnId, TerminalId, posworkperiod, ProductId, PumpTranType, T, TrType, PayType, PAYState, PAYRefNo, PAYResDate, PAYAmt, PayPrice, RemainingAmount, CardHolderName, CustCode, licenseid, sendBRITETORStatus, var2) VALUES "
                 + string.Format("({0}1, '{1}', '{2}', '0201004', 2, 2, '2', 1, '00', 'R{0}1', {3}, 46000, 23000, 0, 'Nguyen Van A', 'PLX0001', '29A12345', -1, null)", stamp, terminal, workperiod, localsetting.SQLgetDate());
-            if (credit)
+            if (all)
                 rows += string.Format(@", ({0}2, '{1}', '{2}', '0201004', 2, 9, '2', 1, '00', 'R{0}2', {3}, 0, 23000, 23000, 'Nguyen Van A', 'PLX0001', '29A12345', -1, null)
                     , ({0}3, '{1}', '{2}', '0201004', 7, 9, '2', 1, '00', 'R{0}3', {3}, 0, 23000, 1000, 'Nguyen Van A', 'PLX0001', '29A12345', 1, 'V0001')
                     , ({0}4, '{1}', '{2}', '0201004', 4, 2, '411', 1, '00', 'R{0}4', {3}, 46000, 23000, 0, 'Cong ty CP Logistics B', 'PLX0002', '29B67890', null, '102')
