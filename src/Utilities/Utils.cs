@@ -2,7 +2,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Numerics;
+using System.Security.Cryptography;
 using System.Text;
+using Common.Utilities;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ServerManager.Models;
 
@@ -24,7 +27,7 @@ namespace ServerManager.Utilities
             // Token as the FEAP handler gets it: only with the token URL and the account set; a failure leaves it empty.
             if (!String.IsNullOrEmpty(ktm.KTM_BRITETOR_URL_GET_TOKEN) && ktm.KTM_BRITETOR_ACCOUNT != null)
             {
-                string authen = PostBRITETOR(ktm.KTM_BRITETOR_URL_GET_TOKEN, Newtonsoft.Json.JsonConvert.SerializeObject(ktm.KTM_BRITETOR_ACCOUNT), "", ref error);
+                string authen = PostBRITETOR(ktm.KTM_BRITETOR_URL_GET_TOKEN, JsonConvert.SerializeObject(ktm.KTM_BRITETOR_ACCOUNT), "", ref error);
                 try
                 {
                     if (error == "") token = JObject.Parse(authen)["data"].SelectToken("accessToken").ToString();
@@ -33,15 +36,15 @@ namespace ServerManager.Utilities
                 error = "";
             }
             string url = isPoint ? ktm.KTM_BRITETOR_URL_POINT : ktm.KTM_BRITETOR_URL_WRITELOG;
-            string strParas = Newtonsoft.Json.JsonConvert.SerializeObject(createChecksumBRITETOR(data));
-            SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.EventLog("SendLogToBRITETOR " + url, strParas));
+            string strParas = JsonConvert.SerializeObject(createChecksumBRITETOR(data));
+            SocketManager.threadWriteToFile.Enqueue(new EventLog("SendLogToBRITETOR " + url, strParas));
             response = PostBRITETOR(url, strParas, token, ref error);
             if (error != "") return;
             // Each entry's status and reason go into PayLog of its txnid; a call that failed changes no row.
             ADODB.Connection conn = null;
             try
             {
-                Common.Utilities.DBUtils.OpenDBAgas(ref conn);
+                DBUtils.OpenDBAgas(ref conn);
                 ADODB.Command cmd = new ADODB.Command { ActiveConnection = conn, CommandText = "UPDATE PayLog SET sendBRITETORStatus = ?, sendBRITETORMsg = ? WHERE TxnId = ?" };
                 foreach (JToken entry in JObject.Parse(response)["data"])
                 {
@@ -52,27 +55,27 @@ namespace ServerManager.Utilities
             }
             catch (Exception ex)
             {
-                SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.ErrorLog("SendLogToBRITETOR", "Lỗi trong quá trình xử lý dữ liệu trả về! " + ex.ToString()));
+                SocketManager.threadWriteToFile.Enqueue(new ErrorLog("SendLogToBRITETOR", "Lỗi trong quá trình xử lý dữ liệu trả về! " + ex.ToString()));
             }
             finally
             {
-                Common.Utilities.DBUtils.CloseDB(ref conn);
+                DBUtils.CloseDB(ref conn);
             }
         }
 
         public static string EncryptRSASHA(string clearText, string key)
         {
-            using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
+            using (SHA256 sha = SHA256.Create())
                 return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(clearText))).Replace("-", "").ToLower();
         }
 
         public static BRITETORIdResponse getPLXIDNew(BRITETORIdRequest request, string apiType)
         {
             string error = "";
-            string reply = PostBRITETOR(SocketManager.ktmConfig.KTM_BRITETOR_URL_SEARCH + "/" + apiType, Newtonsoft.Json.JsonConvert.SerializeObject(request), "", ref error);
+            string reply = PostBRITETOR(SocketManager.ktmConfig.KTM_BRITETOR_URL_SEARCH + "/" + apiType, JsonConvert.SerializeObject(request), "", ref error);
             if (error != "")
                 return new BRITETORIdResponse { statuscode = "01", note = error };
-            BRITETORIdResponse response = Newtonsoft.Json.JsonConvert.DeserializeObject<BRITETORIdResponse>(reply);
+            BRITETORIdResponse response = JsonConvert.DeserializeObject<BRITETORIdResponse>(reply);
             // The verify, payment and pump-complete handlers look the customer up here; the payment handler its voucher.
             if (apiType == "getplx" && response.statuscode == "00")
             {
@@ -103,7 +106,7 @@ namespace ServerManager.Utilities
             ADODB.Connection conn = null;
             try
             {
-                Common.Utilities.DBUtils.OpenDBAgas(ref conn);
+                DBUtils.OpenDBAgas(ref conn);
                 var command = new ADODB.Command
                 {
                     ActiveConnection = conn,
@@ -118,7 +121,7 @@ namespace ServerManager.Utilities
             }
             finally
             {
-                Common.Utilities.DBUtils.CloseDB(ref conn);
+                DBUtils.CloseDB(ref conn);
             }
 
             decimal priceKTM = price - discount;
@@ -148,9 +151,9 @@ namespace ServerManager.Utilities
             {
                 isInvoice, wsId, tranDate, txnid, trType, qtyType, products, plxid, taxCode, name, address, email, tranType,
                 stationCode = SocketManager.StationCode
-            }).ToString(Newtonsoft.Json.Formatting.None);
+            }).ToString(Formatting.None);
             string error = "";
-            string response = Common.Utilities.AjaxCall.webRequest(SocketManager.ktmConfig.KTM_EGAS_URL, request, null, "POST", "application/json", 30000, ref error);
+            string response = AjaxCall.webRequest(SocketManager.ktmConfig.KTM_EGAS_URL, request, null, "POST", "application/json", 30000, ref error);
             log.AppendLine("EGAS request: " + request).AppendLine("EGAS response: " + response + error);
             return string.IsNullOrEmpty(error) ? response : "ERRC|" + error;
         }
@@ -174,7 +177,7 @@ namespace ServerManager.Utilities
                 values.AddRange(products.ConvertAll(p => (object)p.PayLogId));
             }
             ADODB.Connection conn = null;
-            Common.Utilities.DBUtils.OpenDBAgas(ref conn);
+            DBUtils.OpenDBAgas(ref conn);
             try
             {
                 object parameters = values.ToArray();
@@ -182,14 +185,14 @@ namespace ServerManager.Utilities
             }
             finally
             {
-                Common.Utilities.DBUtils.CloseDB(ref conn);
+                DBUtils.CloseDB(ref conn);
             }
         }
 
         public static void SendEReceipt(JObject data, ref string response)
         {
             string error = "";
-            response = PostBRITETOR(SocketManager.ktmConfig.KTM_ERECEIPT_URL, Newtonsoft.Json.JsonConvert.SerializeObject(data), "", ref error);
+            response = PostBRITETOR(SocketManager.ktmConfig.KTM_ERECEIPT_URL, JsonConvert.SerializeObject(data), "", ref error);
         }
 
         public static BigInteger genTxnIdByPosId(string posId, int a, int b)
@@ -213,7 +216,7 @@ namespace ServerManager.Utilities
             key = BosBase.BUtils.AyDeCompress(ref key);
             StringBuilder clearText = new StringBuilder();
             foreach (JProperty property in data.Properties())
-                clearText.Append(property.Value is JValue ? property.Value.ToString() : property.Value.ToString(Newtonsoft.Json.Formatting.None)).Append('|');
+                clearText.Append(property.Value is JValue ? property.Value.ToString() : property.Value.ToString(Formatting.None)).Append('|');
             data["checksum"] = EncryptRSASHA(clearText + key, "");
             return data;
         }
@@ -223,11 +226,11 @@ namespace ServerManager.Utilities
         /// </summary>
         private static string PostBRITETOR(string url, string body, string token, ref string error)
         {
-            string response = Common.Utilities.AjaxCall.webRequest(url, body, token, "POST", "application/json", SocketManager.ktmConfig.KTM_BRITETOR_TIMEOUT == 0 ? 3000 : SocketManager.ktmConfig.KTM_BRITETOR_TIMEOUT, ref error);
+            string response = AjaxCall.webRequest(url, body, token, "POST", "application/json", SocketManager.ktmConfig.KTM_BRITETOR_TIMEOUT == 0 ? 3000 : SocketManager.ktmConfig.KTM_BRITETOR_TIMEOUT, ref error);
             if (error == "")
-                SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.EventLog("Response " + url, response));
+                SocketManager.threadWriteToFile.Enqueue(new EventLog("Response " + url, response));
             else
-                SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.ErrorLog("Response " + url, "API response error: " + error));
+                SocketManager.threadWriteToFile.Enqueue(new ErrorLog("Response " + url, "API response error: " + error));
             return response;
         }
 
@@ -236,13 +239,13 @@ namespace ServerManager.Utilities
             ADODB.Connection conn = null;
             try
             {
-                Common.Utilities.DBUtils.OpenDBAgas(ref conn);
+                DBUtils.OpenDBAgas(ref conn);
                 object p = new object[] { invoiceId, taxCode, ktmResult, ktmMessage, (decimal)agasTransId };
                 new ADODB.Command { ActiveConnection = conn, CommandText = "UPDATE FeapLog SET EINV = ?, TaxCode = ?, KTMResult = ?, KTMMessage = ? WHERE AgasTransId = ?" }.Execute(out _, ref p);
             }
             finally
             {
-                Common.Utilities.DBUtils.CloseDB(ref conn);
+                DBUtils.CloseDB(ref conn);
             }
         }
     }

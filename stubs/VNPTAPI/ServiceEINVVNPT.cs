@@ -87,6 +87,9 @@ namespace VNPTAPI
             if (products == null || products.Count == 0)
                 return "ERRC|Không có dòng hàng";
             string shift = "";
+            // The shift comes as its I, or as a terminal's work period (the shift's code before the first '-').
+            if (!long.TryParse(wsId, out _))
+                wsId = Utilities.Utils.getIdByC("WShift", (wsId ?? "").Split('-')[0], conn);
             if (!WShiftIsOpening(wsId, new ADODB.Recordset { ActiveConnection = conn }, tranDate, ref shift))
                 return "ERRC|Ca làm việc không mở: " + wsId + " " + shift;
             foreach (PrEgas product in products)
