@@ -160,8 +160,9 @@ namespace ServerManager
                     }
                     kTMProcessing = new KTMProcessing(tphut);
                 }
-                catch
+                catch (Exception e)
                 {
+                    threadWriteToFile.Enqueue(new ErrorLog("Exception in InitSocketServer (KTMProcessing) " + e.ToString()));
                 }
 
             }

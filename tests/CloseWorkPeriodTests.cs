@@ -14,7 +14,7 @@ namespace ServerManager.Tests
     {
         /// <summary>
         /// PayLog rows one pump-and-payment session leaves for a terminal: sales not yet sent to loyalty
-        /// (card, points), a voucher payment not yet marked, credit sales "411" of the portal-managed contract
+        /// (card, points), voucher payments not yet marked (one the portal refuses), credit sales "411" of the portal-managed contract
         /// 102, with and without a back-office document.
         /// </summary>
         static void Pending(string terminal, string workperiod, long stamp, bool all)
@@ -24,6 +24,7 @@ namespace ServerManager.Tests
             if (all)
                 rows += string.Format(@", ({0}2, '{1}', '{2}', '0201004', 2, 9, '2', 1, '00', 'R{0}2', {3}, 0, 23000, 23000, 'Nguyen Van A', 'PLX0001', '29A12345', -1, null)
                     , ({0}3, '{1}', '{2}', '0201004', 7, 9, '2', 1, '00', 'R{0}3', {3}, 0, 23000, 1000, 'Nguyen Van A', 'PLX0001', '29A12345', 1, 'V0001')
+                    , ({0}6, '{1}', '{2}', '0201004', 7, 9, '2', 1, '00', 'R{0}6', {3}, 0, 23000, 1000, 'Nguyen Van A', 'PLX0001', '29A12345', 1, 'VNOSUCH')
                     , ({0}4, '{1}', '{2}', '0201004', 4, 2, '411', 1, '00', 'R{0}4', {3}, 46000, 23000, 0, 'Cong ty CP Logistics B', 'PLX0002', '29B67890', null, '102')
                     , ({0}5, '{1}', '{2}', '0201004', 4, 2, '411', 1, '00', 'R{0}5', {3}, 46000, 23000, 0, 'Cong ty CP Logistics B', 'PLX0002', '29B67890', null, '102');
                     INSERT INTO PumpLog (I) VALUES ({0}4), ({0}5);
@@ -59,7 +60,7 @@ namespace ServerManager.Tests
                     Station.Query(string.Format("INSERT INTO {0} (AyDate, LogName, LogText) VALUES ({1}, 'CWP{2}', 'old'), ({3}, 'CWP{2}', 'new')", log, now - 8 * 86400, Stamp, now - 6 * 86400));
                 Reply = Station.Send(new { apiname = "egas_closeworkperiodrequest", requestid = "8", posid = "T8" + Stamp, workperiodid = "WP8", responseid = "8" + Stamp });
                 foreach (string c in new[] { "sendBRITETORStatus", "i1", "EgasRef" })
-                    for (int k = 1; k <= 5; k++)
+                    for (int k = 1; k <= 6; k++)
                         Seen[c + k] = Station.Query(string.Format("SELECT {0} FROM PayLog WHERE TxnId = {1}{2}", c, Stamp, k));
                 Seen["other"] = Station.Query(string.Format("SELECT sendBRITETORStatus FROM PayLog WHERE TxnId = {0}1", Stamp + 1));
                 Seen["logs"] = Station.Query(string.Format("SELECT string_agg(LogText, ',' ORDER BY LogText) FROM (SELECT LogText FROM S3MEventLog WHERE LogName = 'CWP{0}' UNION ALL SELECT LogText FROM S3MErrorLog WHERE LogName = 'CWP{0}') l", Stamp));
@@ -85,6 +86,8 @@ namespace ServerManager.Tests
             Assert.Equal("8", (string)run.Reply["requestid"]);
             Assert.Equal(1, run.Seen["i13"]);
             Assert.Equal(1000m, run.Seen["redeemed"]);
+            // The voucher the portal refuses stays unmarked, to be resent.
+            Assert.Equal(DBNull.Value, run.Seen["i16"]);
             Assert.Equal(run.Stamp, run.Seen["EgasRef4"]);
             Assert.Equal(1L, run.Seen["esc"]);
             Assert.Equal(1L, run.Seen["portal"]);

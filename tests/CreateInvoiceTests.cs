@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -43,8 +45,10 @@ namespace ServerManager.Tests
             Assert.Equal(invoiceId, Station.Query("SELECT EINV FROM FeapLog WHERE AgasTransId = " + id));
             // The back office's "416" document of the fill, its e-invoice issued (ET = 1).
             Assert.Equal("416", Station.Query("SELECT T.T FROM chxd.T2011 T JOIN chxd.SaleLog S ON S.EgasRefID = T.B WHERE T.ET = 1 AND S.txnid = " + id, true));
-            // The loyalty stand-in recorded the write-log.
+            // The loyalty stand-in recorded the write-log, with the fill's 10 litres.
             Assert.Equal("1", Station.Query("SELECT KTMResult FROM FeapLog WHERE AgasTransId = " + id));
+            string writeLog = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/Servers/records/writelog.jsonl");
+            Assert.Equal(10m, (decimal)File.ReadAllLines(writeLog).Select(JObject.Parse).Single(e => (string)e["txnid"] == id.ToString())["trans_number"]);
 
             reply = Invoice(id, "30A12345", 230000);
             Assert.Equal("01", (string)reply["errorCode"]);

@@ -108,6 +108,29 @@ namespace ServerManager.Tests
         }
 
         [Fact]
+        public void PayFirstResultReleasesItsConnectionAndIsForwardedUnderTheTxnIdItGets()
+        {
+            // Connections opened from now on that the handler's last statement (the product name) left open.
+            string connections = $"SELECT count(*) FROM pg_stat_activity WHERE datname = 'agas' AND query LIKE 'Select N from P %' AND backend_start >= '{Station.Query("SELECT now()::text")}'";
+            JObject request = Result(NewId(), "2", "2", 230000, 0);
+            Assert.Equal("00", (string)Station.Send(request)["statuscode"]);
+            Assert.Equal(0L, Station.Query(connections));
+
+            request = Result(NewId(), "2", "2", 230000, 0);
+            request["txnid"] = 0;
+            request["productcode"] = "0201004";
+            request["plxid"] = "PLX0001";
+            JObject reply = Station.Send(request);
+            Assert.Equal("00", (string)reply["statuscode"]);
+            string txnid = (string)reply["txnid"];
+            Assert.NotEqual("0", txnid);
+            // The loyalty stand-in's answer "1" for that txnid lands on its row.
+            for (int i = 0; i < 50 && !1.Equals(Station.Query($"SELECT sendBRITETORStatus FROM PayLog WHERE TxnId = {txnid}")); i++)
+                Thread.Sleep(100);
+            Assert.Equal(1, Station.Query($"SELECT sendBRITETORStatus FROM PayLog WHERE TxnId = {txnid}"));
+        }
+
+        [Fact]
         public void PointsPaymentRedeemsTheCachedVoucherOnceAndRefusesWrongOnes()
         {
             string voucher = "VT" + NewId();
@@ -142,6 +165,21 @@ namespace ServerManager.Tests
                 Assert.True(SocketManager.CCDPLXID.TryRemove("PLX000251A" + txn % 100000, out _));
             }
             Assert.Equal(30000m, Num(balance, true));
+
+            // A result whose PayLog is not saved ("01") redeems nothing; its retry redeems the cached voucher.
+            long unsaved = NewId();
+            Fill(unsaved, "N");
+            JObject request = Result(unsaved, "7", "9", 220000, 10000);
+            request["plxid"] = "PLX0002";
+            request["point"] = 10;
+            request["requestid"] = "abc";
+            SocketManager.CCDPLXID["PLX000251A" + unsaved % 100000] = new BRITETORIdResponse { plxid = "PLX0002", voucherid = voucher };
+            Assert.Equal("01", (string)Station.Send(request)["statuscode"]);
+            Assert.Equal(30000m, Num(balance, true));
+            request["requestid"] = unsaved.ToString();
+            Assert.Equal("00", (string)Station.Send(request)["statuscode"]);
+            Assert.Equal(20000m, Num(balance, true));
+            Assert.Equal(1m, Num($"SELECT min(i1) FROM PayLog WHERE TxnId = {unsaved}"));
         }
 
         [Fact]
@@ -163,6 +201,16 @@ namespace ServerManager.Tests
             request = Result(NewId(), "1", "2", 230000, 0);
             request["requestid"] = "abc";
             Assert.Equal("01", (string)Station.Send(request)["statuscode"]);
+            // A pay-first result refused so carries no sale to the loyalty server, and nothing is left to crash the program.
+            request["pumptrantype"] = "2";
+            request["plxid"] = "PLX0001";
+            Exception crash = null;
+            UnhandledExceptionEventHandler onCrash = (sender, e) => crash = (Exception)e.ExceptionObject;
+            AppDomain.CurrentDomain.UnhandledException += onCrash;
+            Assert.Equal("01", (string)Station.Send(request)["statuscode"]);
+            Thread.Sleep(1000);
+            AppDomain.CurrentDomain.UnhandledException -= onCrash;
+            Assert.Null(crash);
         }
     }
 }

@@ -211,12 +211,18 @@ namespace ServerManager.Controller
                                 }
                                 SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.EventLog("GetTransaction", string.Format("UPDATE PORTAL VOUCHER (TXNID {0}): {1}", item["txnid"].ToString(), result ? "ERR" : "OK")));
                                 SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.EventLog("CMDUpdateStatusTransaction", "UPDATE PORTAL VOUCHER LOG: " + (!string.IsNullOrEmpty(strTxnId) ? strTxnId.Replace("<textarea>", "\n\r").Replace("</textarea>", "") : logs)));
-                                lstTxnUpdateVoucher += item["txnid"].ToString() + ',';
+                                lstTxnUpdateVoucher += result ? "" : item["txnid"].ToString() + ',';
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.ErrorLog("CMDCloseWorkPeriodRequest", "Resend voucher portal not success (TXNID " + item["txnid"].ToString() + "): " + ex.ToString()));
+                            }
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.ErrorLog("CMDCloseWorkPeriodRequest", "Resend voucher portal not success.: " + ex.ToString()));
+                    }
                     finally
                     {
                         Common.Utilities.DBUtils.CloseDB(ref conn);
@@ -321,7 +327,7 @@ namespace ServerManager.Controller
                                     rs.Close();
                                 }
                             }
-                            listTxn = listTxn.Replace(rsBRITETOR.Fields["txnid"].Value.ToString() + ",", "");
+                            listTxn = listTxn.Replace("," + rsBRITETOR.Fields["txnid"].Value.ToString() + ",", ",");
                             rsBRITETOR.MoveNext();
                         }
                         if (listTxn != ",")
@@ -374,6 +380,7 @@ namespace ServerManager.Controller
             catch (Exception ex)
             {
                 SocketManager.threadWriteToFile.Enqueue(new Common.Utilities.ErrorLog("CMDCloseWorkPeriodRequest", "Xóa log DB không thành công: " + ex.ToString()));
+                Common.Utilities.DBUtils.CloseDB(ref cn);
                 return;
             }
             finally

@@ -91,7 +91,7 @@ namespace ServerManager.Controller
                                 refnumber = agasTransId,
                                 productcode = Utils.StrNull(recordSet.Fields["prdC"].Value),
                                 productname = Utils.StrNull(recordSet.Fields["prdN"].Value),
-                                quantity = Math.Round(Utils.DecimNull(recordSet.Fields["amount"].Value), 3, MidpointRounding.AwayFromZero)
+                                quantity = Math.Round(Utils.DecimNull(recordSet.Fields["retQty"].Value), 3, MidpointRounding.AwayFromZero)
                             };
                         }
                         // Each grouped row becomes one invoice line. Plate, card and pay type come
@@ -162,7 +162,15 @@ namespace ServerManager.Controller
                         // example, BSX "30A-12345, 51B-678" becomes ",30A12345,51B678,", which
                         // matches ",30A12345," but not ",30A1234,". Single quotes are doubled
                         // before the plate goes into the SQL text.
-                        recordSet1.Open(string.Format("SELECT MST, NAME, ADDRESS, EMAIL, BSX, BUYER, PLXID FROM [MD].[FEAPCUST] where CHARINDEX(',{0},', ',' +  REPLACE(REPLACE(BSX, ' ', ''), '-', '') + ',') > 0", Regex.Replace(plateNumber, @"[ ,\-]", "").Replace("'", "''")));
+                        try
+                        {
+                            recordSet1.Open(string.Format("SELECT MST, NAME, ADDRESS, EMAIL, BSX, BUYER, PLXID FROM [MD].[FEAPCUST] where CHARINDEX(',{0},', ',' +  REPLACE(REPLACE(BSX, ' ', ''), '-', '') + ',') > 0", Regex.Replace(plateNumber, @"[ ,\-]", "").Replace("'", "''")));
+                        }
+                        catch
+                        {
+                            DBUtils.CloseDB(ref DBConn);
+                            throw;
+                        }
                         if (!recordSet1.EOF)
                         {
                             FEAPReq.taxCode = Utils.StrNull(recordSet1.Fields["MST"].Value);

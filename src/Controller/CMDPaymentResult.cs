@@ -259,7 +259,7 @@ namespace ServerManager.Controller
                         }
                         // Snapshot of the net sale taken now and sent later on a background
                         // thread, so it does not see later changes to amountRequest.
-                        tranSendBRITETOR = new AmountRequest(amountRequest.requestid, amountRequest.requestdate, amountRequest.txnid, amountRequest.amount - amountRequest.returnamount
+                        tranSendBRITETOR = new AmountRequest(amountRequest.requestid, amountRequest.requestdate, txnid, amountRequest.amount - amountRequest.returnamount
                                         , amountRequest.cardno, 0, amountRequest.plxid, decimal.Zero, amountRequest.storecode, ValidationUtil.getDateTimeString(BOSL.localsetting.DateTimeParse(ref strTransDate), "VI").Replace("/", "-")
                                         , amountRequest.trantype, amountRequest.licenseid, amountRequest.refnumber, amountRequest.cardnumber, prodId, prdN, disAmt);
                     }
@@ -714,12 +714,15 @@ namespace ServerManager.Controller
                 {
                     if (rs.State != 0)
                         rs.Close();
+                    DBUtils.CloseDB(ref conn);
                 }
+                // Vouchers are redeemed and sales forwarded only when PayLog was saved ("00").
+                bool isSaved = (string)response["statuscode"] == "00";
 
                 //Cập nhật Portal Voucher
                 if (ServerManager.Models.PumpTranType.IsTTS(amountRequest.pumptrantype) && isPayByPoint && !string.IsNullOrEmpty(amountRequest.plxid))
                 {
-                    if (!string.IsNullOrEmpty(voucherId))
+                    if (!string.IsNullOrEmpty(voucherId) && isSaved)
                     {
                         ADODB.Connection conn1 = null;
                         ADODB.Recordset rs1 = new ADODB.Recordset();
@@ -766,7 +769,7 @@ namespace ServerManager.Controller
                         }
                     }
 
-                    if (amountRequest.statuscode == "00")
+                    if (amountRequest.statuscode == "00" && isSaved)
                     {
                         // The thread changes amountRequest after the reply was serialized, so the
                         // reply is unaffected, but the fields read later for the e-receipt hold
@@ -791,7 +794,7 @@ namespace ServerManager.Controller
                 }
                 else if (ServerManager.Models.PumpTranType.IsTTS(amountRequest.pumptrantype) && amountRequest.amount > 0
                     && (!string.IsNullOrEmpty(amountRequest.plxid) || !string.IsNullOrEmpty(amountRequest.cardnumber))
-                    && amountRequest.statuscode == "00")
+                    && amountRequest.statuscode == "00" && isSaved)
                 {
                     // Forwarded only when the balance status is empty, "01" or "11".
                     if (strBS == "" || strBS == "01" || strBS == "11")
@@ -808,7 +811,7 @@ namespace ServerManager.Controller
                         }).Start();
                     }
                 }
-                else if (amountRequest.pumptrantype == "2" && amountRequest.amount > 0)
+                else if (amountRequest.pumptrantype == "2" && amountRequest.amount > 0 && tranSendBRITETOR != null)
                 {
                     if (!string.IsNullOrEmpty(amountRequest.plxid) || !string.IsNullOrEmpty(amountRequest.cardnumber))
                     {

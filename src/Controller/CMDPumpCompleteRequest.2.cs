@@ -243,9 +243,10 @@ namespace ServerManager.Controller {
             }
             catch (Exception ex)
             {
-                // On any failure the error is queued to the log, and the lines built so far are
-                // returned. Ref totals may be partly accumulated.
+                // On any failure the error is queued to the log and no lines are returned, so no
+                // invoice is made from a partial read. Ref totals may be partly accumulated.
                 SocketManager.threadWriteToFile.Enqueue(new ErrorLog("CMDPumpCompleteRequest", "Lỗi khi lấy dữ liệu bơm: " + ex.ToString()));
+                listPrEgas.Clear();
             }
             finally
             {

@@ -34,6 +34,8 @@ namespace ServerManager.Controller
                 Recordset rs = new Recordset();
                 DBUtils.OpenDBAgas(ref cnn);
                 rs.ActiveConnection = cnn;
+                Connection cnnTTDL = null;
+                Recordset rsTTDL = null;
                 // Dispensing time in whole seconds. It stays 0 when no start time was recorded for
                 // this txnid.
                 long timeCCDStart = 0;
@@ -180,10 +182,10 @@ namespace ServerManager.Controller
                                 //Lên hóa đơn Egas
                                 string balanceStatusToDatabase = $@"-1{(int.TryParse(balanceStatus, out int val) ? balanceStatus : "")}"; //Lúc thanh toán BRITETOR không đủ tiền
                                 // This second connection must be closed on every path: in the
-                                // finally block below on success, or in the else branch on
-                                // failure.
-                                Connection cnnTTDL = null; Common.Utilities.DBUtils.OpenDB(ref cnnTTDL);//Mở kết nối database TTDL
-                                Recordset rsTTDL = new Recordset();
+                                // finally block below on success, in the else branch on failure,
+                                // or in the outer finally when invoice creation throws.
+                                Common.Utilities.DBUtils.OpenDB(ref cnnTTDL);//Mở kết nối database TTDL
+                                rsTTDL = new Recordset();
                                 rsTTDL.ActiveConnection = cnnTTDL;
 
                                 StringBuilder sbRequestContent = new StringBuilder();
@@ -482,6 +484,8 @@ namespace ServerManager.Controller
                     // Always runs, so the main connection is closed on success and on error alike.
                     if (rs.State != (int)ADODB.ObjectStateEnum.adStateClosed) rs.Close();
                     DBUtils.CloseDB(ref cnn);
+                    if (rsTTDL != null && rsTTDL.State != (int)ADODB.ObjectStateEnum.adStateClosed) rsTTDL.Close();
+                    DBUtils.CloseDB(ref cnnTTDL);
                 }
             }
             catch (Exception ex)
